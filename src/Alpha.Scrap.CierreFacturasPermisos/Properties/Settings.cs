@@ -1,0 +1,7 @@
+namespace Alpha.Scrap.CierreFacturasPermisos.Properties
+{
+    internal sealed partial class Settings
+    {
+
+    }
+}

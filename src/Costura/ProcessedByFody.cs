@@ -1,0 +1,5 @@
+internal class ProcessedByFody
+{
+    internal const string FodyVersion = "4.0.2.0";
+    internal const string Costura = "3.3.3.0";
+}
