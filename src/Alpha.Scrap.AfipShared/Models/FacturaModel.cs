@@ -1,0 +1,8 @@
+namespace Alpha.Scrap.AfipShared.Models
+{
+    public class FacturaModel : ScrapReportableActionBase
+    {
+        public int PuntoVenta { get; set; }
+        public int NroFactura { get; set; }
+    }
+}

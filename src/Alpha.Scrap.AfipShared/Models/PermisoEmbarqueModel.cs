@@ -1,0 +1,7 @@
+namespace Alpha.Scrap.AfipShared.Models
+{
+    public class PermisoEmbarqueModel : ScrapReportableActionBase
+    {
+        public string NroPermiso { get; set; }
+    }
+}

@@ -1,0 +1,8 @@
+namespace Alpha.Utilidades.General.Entidades.WebService.Enums
+{
+    public enum TipoLogEnum
+    {
+        Info,
+        Error
+    }
+}
