@@ -6,9 +6,10 @@ using System.Linq;
 
 namespace Alpha.Scrap.AfipShared
 {
-    /// <summary>Facturas y permisos pendientes (nextaction no es Done), en PostgreSQL (schema.sql).</summary>
+    /// <summary>Facturas y permisos pendientes (nextaction no es Done) en PostgreSQL (schema.sql).</summary>
     public class ScrapDA
     {
+        static readonly string Pendiente = "nextaction <> " + (int)AfipScrapNextAction.Done;
         readonly string ConnectionString;
 
         public ScrapDA(string connectionString)
@@ -19,7 +20,7 @@ namespace Alpha.Scrap.AfipShared
         NpgsqlConnection Conexion => new NpgsqlConnection(ConnectionString);
 
         List<T> Pendientes<T>(string Tabla, int Cantidad) =>
-            Conexion.Query<T>($"SELECT * FROM {Tabla} WHERE nextaction <> 3 ORDER BY id LIMIT @Cantidad", new { Cantidad }).ToList();
+            Conexion.Query<T>($"SELECT * FROM {Tabla} WHERE {Pendiente} ORDER BY id LIMIT @Cantidad", new { Cantidad }).ToList();
 
         void Update(string Tabla, ScrapReportableActionBase Modelo) =>
             Conexion.Execute($"UPDATE {Tabla} SET nextaction = @NextAction, lastattempt = @LastAttempt, resultmessage = @ResultMessage WHERE id = @Id", Modelo);
@@ -27,7 +28,7 @@ namespace Alpha.Scrap.AfipShared
         public List<FacturaModel> GetFacturasPendientes(int cantidad) => Pendientes<FacturaModel>("facturas", cantidad);
 
         public List<FacturaModel> GetFacturasPendientes(PermisoEmbarqueModel permiso) =>
-            Conexion.Query<FacturaModel>("SELECT * FROM facturas JOIN permisofacturas ON facturaid = id WHERE permisoid = @Id AND nextaction <> 3 ORDER BY id", permiso).ToList();
+            Conexion.Query<FacturaModel>($"SELECT * FROM facturas JOIN permisofacturas ON facturaid = id WHERE permisoid = @Id AND {Pendiente} ORDER BY id", permiso).ToList();
 
         public List<PermisoEmbarqueModel> GetPermisosPendientes(int cantidad) => Pendientes<PermisoEmbarqueModel>("permisos", cantidad);
 
