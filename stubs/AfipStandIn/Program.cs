@@ -15,7 +15,8 @@ namespace AfipStandIn
 {
     internal static class Program
     {
-        static readonly Dictionary<string, string[]> Datos = new Dictionary<string, string[]>();
+        static readonly Dictionary<string, string> Login = new Dictionary<string, string>();
+        static readonly Dictionary<string, string[]> PermisosPorFactura = new Dictionary<string, string[]>();
         static readonly HashSet<string> FacturasCerradas = new HashSet<string>();
         static readonly HashSet<string> Sesiones = new HashSet<string>();
 
@@ -23,7 +24,10 @@ namespace AfipStandIn
         {
             foreach (string[] Partes in File.ReadAllLines(args[1]).Where(x => x.Trim() != "" && !x.StartsWith("#"))
                 .Select(x => x.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)))
-                Datos[Partes[0] == "factura" ? Partes[1] + "-" + Partes[2] : Partes[0]] = Partes.Skip(Partes[0] == "factura" ? 3 : 1).ToArray();
+                if (Partes[0] == "factura")
+                    PermisosPorFactura[Partes[1] + "-" + Partes[2]] = Partes.Skip(3).ToArray();
+                else
+                    Login[Partes[0]] = Partes[1];
             var Listener = new HttpListener();
             Listener.Prefixes.Add(args[0]);
             Listener.Start();
@@ -45,7 +49,7 @@ namespace AfipStandIn
         {
             if (Formulario == "login")
             {
-                if (Campos["cuit"] != Datos["cuit"][0] || Campos["clave"] != Datos["clave"][0])
+                if (Campos["cuit"] != Login["cuit"] || Campos["clave"] != Login["clave"])
                     return Pagina("RECHAZADO", "CUIT o clave incorrectos");
                 string Sesion = Guid.NewGuid().ToString("N");
                 Sesiones.Add(Sesion);
@@ -56,13 +60,13 @@ namespace AfipStandIn
             if (Formulario == "factura")
             {
                 string Factura = Campos["puntoVenta"] + "-" + Campos["nroFactura"];
-                if (!Datos.TryGetValue(Factura, out string[] Permisos))
+                if (!PermisosPorFactura.TryGetValue(Factura, out string[] Permisos))
                     return Pagina("ESPERA", $"La factura {Factura} todavía no figura en AFIP");
                 string Estado = FacturasCerradas.Add(Factura) ? "cerrada" : "ya estaba cerrada";
                 return Pagina("OK", $"Factura {Factura} {Estado}. Permisos: {string.Join(", ", Permisos)}", null, Permisos);
             }
             string Permiso = Campos["nroPermiso"];
-            List<string> Facturas = Datos.Where(x => x.Key.Contains("-") && x.Value.Contains(Permiso)).Select(x => x.Key).ToList();
+            List<string> Facturas = PermisosPorFactura.Where(x => x.Value.Contains(Permiso)).Select(x => x.Key).ToList();
             List<string> Abiertas = Facturas.Where(x => !FacturasCerradas.Contains(x)).ToList();
             if (!Facturas.Any())
                 return Pagina("RECHAZADO", $"Ninguna factura declara el permiso {Permiso}");

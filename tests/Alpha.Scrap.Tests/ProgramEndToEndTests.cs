@@ -19,7 +19,7 @@ namespace Alpha.Scrap.Tests
         {
             // Only the exe, its config and the dlls that the Costura loader doesn't list: it loads the rest itself.
             string Carpeta = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
-            foreach (string Archivo in Directory.GetFiles(BaseDePrueba.Ruta("")).Where(x => Regex.IsMatch(Path.GetFileName(x), @"^(Npgsql|Microsoft\.Bcl\..+|System\.(?!ValueTuple).+)\.dll$|\.exe$")))
+            foreach (string Archivo in Directory.GetFiles(BaseDePrueba.Ruta("")).Where(x => Regex.IsMatch(Path.GetFileName(x), @"^(Npgsql|Microsoft\.Bcl\..+|System\.(?!ValueTuple).+)\.dll$|^Alpha\.Scrap\.CierreFacturasPermisos\.exe$")))
                 File.Copy(Archivo, Path.Combine(Carpeta, Path.GetFileName(Archivo)));
             File.WriteAllText(Path.Combine(Carpeta, Exe + ".config"), File.ReadAllText(BaseDePrueba.Ruta(Exe + ".config"))
                 .Replace("=afip_scrap;", "=afip_scrap_test;").Replace(":8089/", ":18089/").Replace("\"2525\"", "\"18025\""));
