@@ -56,7 +56,7 @@ namespace Alpha.Scrap.CierreFacturasPermisos
                     CierreFactura.TryCerrarFactura(Factura, out PermisosAsociados);
                     LogsUtils.Loguear("ResultMessage: " + Factura.ResultMessage + ".");
                     DA.UpdateFactura(Factura);
-                };
+                }
 
                 foreach (FacturaModel Factura in Facturas)
                 {
@@ -112,7 +112,7 @@ namespace Alpha.Scrap.CierreFacturasPermisos
                     CierrePermiso.TryCerrarPermiso(Permiso);
                     LogsUtils.Loguear("ResultMessage: " + Permiso.ResultMessage);
                     DA.UpdatePermiso(Permiso);
-                };
+                }
                 foreach (PermisoEmbarqueModel Permiso in Permisos)
                 {
                     try
