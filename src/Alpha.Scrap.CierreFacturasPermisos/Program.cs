@@ -37,7 +37,7 @@ namespace Alpha.Scrap.CierreFacturasPermisos
             LogsUtils.Loguear("PassPelvebex: ****");
             LogsUtils.Loguear($"{nameof(RetryInterval)}: {RetryInterval}");
             Settings.Default.Save();
-            LastEmailTime = Settings.Default?.LastEmailTime;
+            LastEmailTime = Settings.Default.LastEmailTime;
             CerrarFacturas();
             CerrarPermisos();
         }
