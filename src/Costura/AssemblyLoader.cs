@@ -19,10 +19,7 @@ namespace Costura
 
         static Assembly ReadExistingAssembly(AssemblyName name)
         {
-            var currentDomain = AppDomain.CurrentDomain;
-            var assemblies = currentDomain.GetAssemblies();
-
-            foreach (var assembly in assemblies)
+            foreach (var assembly in AppDomain.CurrentDomain.GetAssemblies())
             {
                 var referencedAssemblyName = assembly.GetName();
                 var hasSameAssemblyName = string.Equals(referencedAssemblyName.Name, name.Name, StringComparison.OrdinalIgnoreCase);
