@@ -48,10 +48,10 @@ namespace Costura
             if (fullName.EndsWith(".compressed"))
             {
                 using (var arch = executingAssembly.GetManifestResourceStream(fullName))
-                using (var gzip = new System.IO.Compression.DeflateStream(arch, System.IO.Compression.CompressionMode.Decompress))
+                using (var deflate = new System.IO.Compression.DeflateStream(arch, System.IO.Compression.CompressionMode.Decompress))
                 {
                     var memStream = new MemoryStream();
-                    CopyTo(gzip, memStream);
+                    CopyTo(deflate, memStream);
                     memStream.Position = 0;
                     return memStream;
                 }
